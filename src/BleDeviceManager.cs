@@ -69,6 +69,24 @@ namespace BatteryGadget
             deviceWatcher.Start();
 		}
 
+		/// <summary>
+		/// Unhooks the handlers before stopping, so a watcher stopped here never reaches
+		/// BleDevicesOnStop; only one that stops by itself is started again.
+		/// </summary>
+		public void StopBleDeviceWatcher()
+		{
+			if (deviceWatcher != null)
+			{
+				deviceWatcher.Added -= DeviceWatcher_Added;
+				deviceWatcher.Updated -= DeviceWatcher_Updated;
+				deviceWatcher.Removed -= DeviceWatcher_Removed;
+				deviceWatcher.EnumerationCompleted -= DeviceWatcher_EnumerationCompleted;
+				deviceWatcher.Stopped -= DeviceWatcher_Stopped;
+				deviceWatcher.Stop();
+				deviceWatcher = null;
+			}
+		}
+
 		// Bluetoothデバイスを取得
 		public BluetoothLEDeviceDisplay [] GetBluetoothLEDeviceDisplays()
 		{

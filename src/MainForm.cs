@@ -518,8 +518,12 @@ namespace BatteryGadget
                 | System.Reflection.BindingFlags.Instance;
             t.GetField("text", hidden).SetValue(ni, text);
             // Redraws the icon only when it is already in the tray; otherwise the text is applied
-            // when it is added.
-            if ((bool)t.GetField("added", hidden).GetValue(ni))
+            // when it is added. Mono's NotifyIcon has no added field and refreshes its tray
+            // window through UpdateSystray.
+            System.Reflection.FieldInfo added = t.GetField("added", hidden);
+            if (added == null)
+                t.GetMethod("UpdateSystray", hidden).Invoke(ni, null);
+            else if ((bool)added.GetValue(ni))
                 t.GetMethod("UpdateIcon", hidden).Invoke(ni, new object[] { true });
         }
 
