@@ -449,6 +449,8 @@ namespace BatteryGadget
                     status[i++].Visible = false;
                 }
             }
+            // Filtered entries leave rows of an earlier, longer list past the loop's reach.
+            while (i < MAX_DEVICE_NUM) status[i++].Visible = false;
 
             if (settingData.AUTO_SIZE)
             {

@@ -35,9 +35,16 @@ namespace BatteryGadget.Tests
                 Assert.Equal(bottom, g.Form.Bottom);
 
                 // Lines of 28 characters: the fifth would pass 127, so it and later ones are dropped.
-                show(Enumerable.Range(0, 6).Select(i => Gadget.Device("Device-" + i + new string('x', 12), 50)).ToArray());
-                Assert.Equal(6, g.Rows.Length);
+                var many = Enumerable.Range(0, 10).Select(i => Gadget.Device("Device-" + i + new string('x', 12), 50)).ToArray();
+                show(many);
+                Assert.Equal(10, g.Rows.Length);
                 Assert.Equal(4, g.TrayText.Split('\n').Length - 1);
+
+                // All but the first filtered out: no row of the longer list stays.
+                g.Settings.VISIBLE_NOCONNECT = false;
+                foreach (var device in many.Skip(1)) device.connected = false;
+                show(many);
+                Assert.Single(g.Rows);
 
                 show(new BluetoothBatteryInfo[0]);
                 Assert.Empty(g.Rows);
