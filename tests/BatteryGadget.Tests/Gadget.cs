@@ -7,7 +7,6 @@ using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using BatteryGadget;
 using Microsoft.Win32;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -148,11 +147,6 @@ namespace BatteryGadget.Tests
                 if (f != null) return (T)f.GetValue(target);
             }
             throw new MissingFieldException(field);
-        }
-
-        public static void Set(object target, string field, object value)
-        {
-            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
         }
 
         public static BluetoothBatteryInfo Device(string name, int level, bool connected = true)
