@@ -94,17 +94,21 @@ namespace BatteryGadget
 				pen = new Pen(Color.FromArgb(255, 200, 200, 200), 2);
 			}
 			e.Graphics.DrawLine(pen, 38, 18, this.Width - 40, 18);
+			pen.Dispose();
 
 			if(setting.VISIBLE_COLOR_METER)
 			{
 				// The gradient runs across the same span as the grey track, so the colour at the
 				// tip shows the level: orange when low, lime when full.
-				pen = new Pen(new LinearGradientBrush(new Point(38, 0), new Point(this.Width - 38 - 1, 0), Color.Orange, Color.Lime), 2);
+				LinearGradientBrush brush = new LinearGradientBrush(new Point(38, 0), new Point(this.Width - 38 - 1, 0), Color.Orange, Color.Lime);
+				pen = new Pen(brush, 2);
 				int pos = 1 + this.Width - 40 - 38;
 				// At least 1 pixel of coloured meter is always drawn, even at 0%. A battery of -1
 				// also gives 1 here, since the result is negative before Math.Max.
 				pos = Math.Max(1, (pos * battery) / 100);
 				e.Graphics.DrawLine(pen, 38, 18, 38 + pos, 18);
+				pen.Dispose();
+				brush.Dispose();
 			}
 		}
 

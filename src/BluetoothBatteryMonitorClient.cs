@@ -75,12 +75,14 @@ namespace BatteryGadget
         {
             try
             {
-                var request = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:9876/devices");
-                var response = await client.SendAsync(request);
-                // Any status other than 200 is treated like an unreachable service.
-                if (response.StatusCode == System.Net.HttpStatusCode.OK)
+                using (var request = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:9876/devices"))
+                using (var response = await client.SendAsync(request))
                 {
-                    return await response.Content.ReadAsStringAsync();
+                    // Any status other than 200 is treated like an unreachable service.
+                    if (response.StatusCode == System.Net.HttpStatusCode.OK)
+                    {
+                        return await response.Content.ReadAsStringAsync();
+                    }
                 }
             }
             catch (Exception)

@@ -51,9 +51,10 @@ namespace BatteryGadget
         {
             get
             {
-                // The property may be absent or null; the nullable cast plus "== true" turns both
-                // into false instead of throwing.
-                var prop = (bool?)DeviceInformation.Properties["System.Devices.Aep.IsConnected"];
+                // The property may be absent or null; TryGetValue leaves null for a missing key, and
+                // the nullable cast plus "== true" turns both into false instead of throwing.
+                DeviceInformation.Properties.TryGetValue("System.Devices.Aep.IsConnected", out object value);
+                var prop = (bool?)value;
                 return prop == true;
             }
         }
@@ -63,7 +64,8 @@ namespace BatteryGadget
             get
             {
                 // Same rule as IsConnected: a missing or null value reads as not connectable.
-                var prop = (bool?)DeviceInformation.Properties["System.Devices.Aep.Bluetooth.Le.IsConnectable"];
+                DeviceInformation.Properties.TryGetValue("System.Devices.Aep.Bluetooth.Le.IsConnectable", out object value);
+                var prop = (bool?)value;
                 return prop == true;
             }
         }
@@ -80,8 +82,9 @@ namespace BatteryGadget
         {
             get
             {
-                // Returns null when the device reports no icon value.
-                var prop = (string)DeviceInformation.Properties["System.Devices.Icon"];
+                // Returns null when the device reports no icon value or no icon property.
+                DeviceInformation.Properties.TryGetValue("System.Devices.Icon", out object value);
+                var prop = (string)value;
                 return prop;
             }
         }
@@ -103,6 +106,7 @@ namespace BatteryGadget
             OnPropertyChanged("IsConnected");
             OnPropertyChanged("Properties");
             OnPropertyChanged("IsConnectable");
+            OnPropertyChanged("Icon");
         }
 
         protected void OnPropertyChanged(String name)
@@ -121,19 +125,21 @@ namespace BatteryGadget
             // -1 means no level could be read; a real level is 0 to 100, so callers can tell the
             // two apart.
             var ret = -1;
+            BluetoothLEDevice bluetoothLeDevice = null;
+            GattDeviceService service = null;
 
             try
             {
                 // Opening by Id can fail or throw when the device is gone; the outer catch turns
                 // any such failure into -1.
-                var bluetoothLeDevice = await BluetoothLEDevice.FromIdAsync(this.Id);
+                bluetoothLeDevice = await BluetoothLEDevice.FromIdAsync(this.Id);
                 var result = await bluetoothLeDevice.GetGattServicesForUuidAsync(new Guid("0000180f-0000-1000-8000-00805f9b34fb"));
                 Console.WriteLine("result.Status = " + result.Status);
                 if (result.Status == GattCommunicationStatus.Success)
                 {
                     // Only the first battery service is used; a device exposing several reports
                     // only that one.
-                    var service = result.Services != null && result.Services.Count > 0 ? result.Services[0] : null;
+                    service = result.Services != null && result.Services.Count > 0 ? result.Services[0] : null;
                     if (service != null)
                     {
                         var characteristicsResult = await service.GetCharacteristicsForUuidAsync(new Guid("00002a19-0000-1000-8000-00805f9b34fb"));
@@ -206,11 +212,17 @@ namespace BatteryGadget
                         // service error
                     }
                 }
-                bluetoothLeDevice = null;
             }
             catch (Exception e)
             {
                 Console.WriteLine(e);
+            }
+            finally
+            {
+                // Every path, a read that returns included, releases the service and the device,
+                // which otherwise keep their connection open.
+                service?.Dispose();
+                bluetoothLeDevice?.Dispose();
             }
             return ret;
         }

@@ -31,14 +31,20 @@ namespace BatteryGadget
                 // Only one icon is asked for; when extraction fails the handles stay zero and
                 // FromHandle throws, giving null.
                 ExtractIconEx(path, iconIndex, out large, out small, 1);
-                // Clone copies the icon so the native handles can be destroyed right after without
-                // breaking the returned Icon.
-                i[0] = Icon.FromHandle(large).Clone() as Icon;
-                i[1] = Icon.FromHandle(small).Clone() as Icon;
-                // Both handles are freed even though only one size is returned, otherwise the
-                // unused one would leak.
-                DestroyIcon(large);
-                DestroyIcon(small);
+                try
+                {
+                    // Clone copies the icon so the native handles can be destroyed right after
+                    // without breaking the returned Icon.
+                    i[0] = Icon.FromHandle(large).Clone() as Icon;
+                    i[1] = Icon.FromHandle(small).Clone() as Icon;
+                }
+                finally
+                {
+                    // Both handles are freed even though only one size is returned, and even when
+                    // a copy fails, otherwise the unused or the extracted one would leak.
+                    DestroyIcon(large);
+                    DestroyIcon(small);
+                }
                 if (bigSize) return i[0];
                 else return i[1];
             }

@@ -681,6 +681,7 @@ namespace BatteryGadget
         private void StopBleDeviceManager()
         {
             bleDeviceManager.StopBleDeviceWatcher();
+            bleDeviceManager = null;
             timer_ble.Enabled = false;
         }
 
@@ -725,6 +726,9 @@ namespace BatteryGadget
                 info[i].connected = display[i].IsConnected;
                 info[i].icon = display[i].Icon;
             }
+            // A pass still reading when stand-alone mode was turned off (the manager cleared) stores
+            // nothing, so its devices do not join the linked mode's list.
+            if (bleDeviceManager == null) return;
             bleInfo = info;
             // Merges and redraws through the common path, which also adds the monitor-tool devices
             // when that mode is on.
@@ -775,10 +779,9 @@ namespace BatteryGadget
         {
             if (m.Msg == WM_NCHITTEST)
             {
-                // The screen coordinates are packed as low and high 16-bit words; taking them
-                // separately keeps the sign of Y. X is masked without a sign, so negative X values
-                // from a monitor left of the primary one come out wrong.
-                Point p = PointToClient(new Point(m.LParam.ToInt32() & 0xFFFF, m.LParam.ToInt32() >> 16));
+                // The screen coordinates are packed as low and high 16-bit words; both are read
+                // signed, so a monitor left of or above the primary one gives negative values.
+                Point p = PointToClient(new Point((short)(m.LParam.ToInt32() & 0xFFFF), m.LParam.ToInt32() >> 16));
 
                 // Band edges are one pixel wider than the client area so the outermost pixel still
                 // counts as an edge.

@@ -22,7 +22,7 @@ namespace Windows.Devices.Bluetooth
         Uncached,
     }
 
-    public class BluetoothLEDevice
+    public class BluetoothLEDevice : IDisposable
     {
         internal static readonly Guid BatteryService = new Guid("0000180f-0000-1000-8000-00805f9b34fb");
         internal static readonly Guid BatteryLevel = new Guid("00002a19-0000-1000-8000-00805f9b34fb");
@@ -60,6 +60,11 @@ namespace Windows.Devices.Bluetooth
                 }
                 return new GattDeviceServicesResult(GattCommunicationStatus.Success, services);
             });
+        }
+
+        /// <summary>The file holds no connection, so there is nothing to release.</summary>
+        public void Dispose()
+        {
         }
     }
 }
@@ -113,7 +118,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         public IBuffer Value { get; private set; }
     }
 
-    public class GattDeviceService
+    public class GattDeviceService : IDisposable
     {
         private readonly string deviceId;
 
@@ -133,6 +138,10 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
                 }
                 return new GattCharacteristicsResult(GattCommunicationStatus.Success, characteristics);
             });
+        }
+
+        public void Dispose()
+        {
         }
     }
 
