@@ -576,8 +576,8 @@ namespace BatteryGadget
                 //イメージのピクセル形式を取得する
                 PixelFormat pxFormat = img.PixelFormat;
                 //ピクセルあたりのバイト数を取得する
-                int bitPerPx = Image.GetPixelFormatSize(pxFormat) / 8;
-                if (bitPerPx < 3 || 4 < bitPerPx)
+                int bytePerPx = Image.GetPixelFormatSize(pxFormat) / 8;
+                if (bytePerPx < 3 || 4 < bytePerPx)
                 {
                     //24ビットRGBでも32ビットARGBでもなかったら、例外を発生させる
                     throw new ArgumentException(
@@ -608,16 +608,16 @@ namespace BatteryGadget
                 // 360 minus a byte, capped at 255, inverts around a lighter base: 0 becomes 255,
                 // 105 becomes 255, 200 becomes 160, 255 becomes 105. Dark pixels turn white and
                 // light ones become mid-grey, which suits a dark background.
-                int alpha = 360;
+                int invertBase = 360;
                 for (int y = 0; y < data.Height; y++)
                 {
                     for (int x = 0; x < data.Width; x++)
                     {
                         //1バイト目から順にBGRA
-                        int addr = y * data.Stride + x * bitPerPx;
-                        pxArray[addr] = (byte)Math.Min(255, alpha - pxArray[addr]);
-                        pxArray[addr + 1] = (byte)Math.Min(255, alpha - pxArray[addr + 1]);
-                        pxArray[addr + 2] = (byte)Math.Min(255, alpha - pxArray[addr + 2]);
+                        int addr = y * data.Stride + x * bytePerPx;
+                        pxArray[addr] = (byte)Math.Min(255, invertBase - pxArray[addr]);
+                        pxArray[addr + 1] = (byte)Math.Min(255, invertBase - pxArray[addr + 1]);
+                        pxArray[addr + 2] = (byte)Math.Min(255, invertBase - pxArray[addr + 2]);
                     }
                 }
                 Marshal.Copy(pxArray, 0, beginAddress, pxArray.Length);
@@ -646,10 +646,9 @@ namespace BatteryGadget
             // Stops at the first null slot, since rows do not exist before Load.
             for (int i = 0; i < MAX_DEVICE_NUM && status[i] != null; i++)
             {
-                status[i].Left = 6;
-                // HTTOP is used here as a plain number (12), which leaves a gap on the right for
-                // the wider right-hand resize band.
-                status[i].Width = Width - HTTOP - 2;
+                status[i].Left = MARGIN;
+                // A margin on each side, plus 2 for the border, as the height in UpdateStatusView.
+                status[i].Width = Width - MARGIN * 2 - 2;
             }
             Refresh();
         }
@@ -851,10 +850,9 @@ namespace BatteryGadget
                             // 2 turns on non-client rendering, and with zero margins this gives
                             // the window a DWM shadow and frame.
                             int val = 2;
-                            int ret;
 
                             // NC rendering
-                            ret = DwmSetWindowAttribute(Handle, DWMWINDOWATTRIBUTE.NCRenderingPolicy,
+                            DwmSetWindowAttribute(Handle, DWMWINDOWATTRIBUTE.NCRenderingPolicy,
                                 ref val, 4);
 
                             // client rendering
@@ -865,7 +863,7 @@ namespace BatteryGadget
                                 topHeight = 0,
                                 bottomHeight = 0
                             };
-                            ret = DwmExtendFrameIntoClientArea(Handle, ref margins);
+                            DwmExtendFrameIntoClientArea(Handle, ref margins);
                         }
                     }
                 }
