@@ -54,8 +54,7 @@ namespace BatteryGadget
                 // The property may be absent or null; TryGetValue leaves null for a missing key, and
                 // the nullable cast plus "== true" turns both into false instead of throwing.
                 DeviceInformation.Properties.TryGetValue("System.Devices.Aep.IsConnected", out object value);
-                var prop = (bool?)value;
-                return prop == true;
+                return (bool?)value == true;
             }
         }
 
@@ -65,8 +64,7 @@ namespace BatteryGadget
             {
                 // Same rule as IsConnected: a missing or null value reads as not connectable.
                 DeviceInformation.Properties.TryGetValue("System.Devices.Aep.Bluetooth.Le.IsConnectable", out object value);
-                var prop = (bool?)value;
-                return prop == true;
+                return (bool?)value == true;
             }
         }
 
@@ -84,8 +82,7 @@ namespace BatteryGadget
             {
                 // Returns null when the device reports no icon value or no icon property.
                 DeviceInformation.Properties.TryGetValue("System.Devices.Icon", out object value);
-                var prop = (string)value;
-                return prop;
+                return (string)value;
             }
         }
 
@@ -164,8 +161,7 @@ namespace BatteryGadget
                                         // after that is abandoned and counts as a failure.
                                         if (readResultTask.Wait(500))
                                         {
-                                            var status = GattCommunicationStatus.Success;
-                                            if (status.Equals(readResultTask.Result.Status))
+                                            if (readResultTask.Result.Status == GattCommunicationStatus.Success)
                                             {
                                                 var resultBuffer = readResultTask.Result.Value;
                                                 var values = new byte[resultBuffer.Length];

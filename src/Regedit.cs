@@ -49,9 +49,9 @@ namespace BatteryGadget
         public static bool ExistStartup()
         {
             RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
-            object port = key.GetValue(Application.ProductName);
+            object path = key.GetValue(Application.ProductName);
             key.Close();
-            return port != null;
+            return path != null;
         }
 
         //自動起動削除

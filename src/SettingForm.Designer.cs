@@ -224,8 +224,8 @@ namespace BatteryGadget
             this.Name = "SettingForm";
             this.Deactivate += new System.EventHandler(this.SettingForm_Deactivate);
             this.Load += new System.EventHandler(this.SettingForm_Load);
-            this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.MainForm_MouseDown);
-            this.MouseMove += new System.Windows.Forms.MouseEventHandler(this.MainForm_MouseMove);
+            this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.SettingForm_MouseDown);
+            this.MouseMove += new System.Windows.Forms.MouseEventHandler(this.SettingForm_MouseMove);
             this.ResumeLayout(false);
             this.PerformLayout();
         }

@@ -124,10 +124,10 @@ namespace BatteryGadget
         {
         }
 
-        #region ? ドラッグ移動
+        #region ドラッグ移動
 
         // マウスがクリックされたとき
-        public void MainForm_MouseDown(object sender, MouseEventArgs e)
+        public void SettingForm_MouseDown(object sender, MouseEventArgs e)
         {
             // 左クリック
             if ((e.Button & MouseButtons.Left) == MouseButtons.Left)
@@ -138,7 +138,7 @@ namespace BatteryGadget
         }
 
         // マウスが動いたとき
-        public void MainForm_MouseMove(object sender, MouseEventArgs e)
+        public void SettingForm_MouseMove(object sender, MouseEventArgs e)
         {
             // 左クリック
             if ((e.Button & MouseButtons.Left) == MouseButtons.Left)
@@ -153,7 +153,7 @@ namespace BatteryGadget
 
         #endregion
 
-        #region ? 影をつける
+        #region 影をつける
 
         private const int WM_NCPAINT = 0x85;
         private const int WM_SYSCOMMAND = 0x112;
